@@ -327,6 +327,11 @@ namespace Autodesk.AutoCAD.WebServices.Clients.Nitrogen
             }
         }
 
+        public static void DeleteFile(string fileId, string folderId, string serviceId = DefaultServiceId, string userId = DefaultUserId)
+        {
+            InvokeDeleteFile(fileId, folderId, serviceId, userId);
+        }
+
         // Returns the API url of a file
         public static string GetFileUrl(string fileId, string parentFolderId, string serviceId = DefaultServiceId, string userId = DefaultUserId)
         {
