@@ -63,7 +63,7 @@ namespace NitrogenServer
             if (Find<NitrogenFolder>(folderId, null) == null)
                 return Results.NotFound();
 
-            var children = mObjects.Values.Where(o => o.ParentId == folderId).ToArray();
+            var children = mObjects.Values.Where(o => o.ParentId == folderId).OrderBy(o => o.Created).ToArray();
             return Answer(children.OfType<NitrogenFile>().ToArray(), children.OfType<NitrogenFolder>().ToArray());
         }
 
