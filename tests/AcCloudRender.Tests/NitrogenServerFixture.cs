@@ -33,10 +33,11 @@ namespace AcCloudRender.Tests
             mServer = new Process { StartInfo = start };
             mServer.OutputDataReceived += (sender, e) =>
             {
+                var match = Regex.Match(e.Data ?? "", @"Now listening on: (http://\S+)");
                 if (e.Data == null)
                     listening.TrySetException(new InvalidOperationException("The stand-in Nitrogen server exited."));
-                else if (Regex.IsMatch(e.Data, @"Now listening on: http://"))
-                    listening.TrySetResult(Regex.Match(e.Data, @"http://\S+").Value);
+                else if (match.Success)
+                    listening.TrySetResult(match.Groups[1].Value);
             };
             mServer.Start();
             mServer.BeginOutputReadLine();
