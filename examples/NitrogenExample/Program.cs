@@ -40,9 +40,9 @@ namespace NitrogenExample
                 Print("updated", NitrogenClient.UpdateFileMeta(status, empty.Id, folder.Id));
                 Print("updated", NitrogenClient.UpdateFolderMeta(status, folder.Id));
 
-                List(folder);
+                var listed = List(folder);
                 Console.WriteLine("url of {0}: {1}", folder.Name, NitrogenClient.GetFolderUrl(folder.Id));
-                foreach (var file in NitrogenClient.ListChildFiles(folder.Id))
+                foreach (var file in listed.OfType<NitrogenFile>())
                     Console.WriteLine("url of {0}: {1}", file.Name, NitrogenClient.GetFileUrl(file.Id, folder.Id));
 
                 NitrogenClient.DeleteFile(empty.Id, folder.Id);
@@ -57,11 +57,14 @@ namespace NitrogenExample
             }
         }
 
-        private static void List(NitrogenFolder folder)
+        // Prints the content of a folder and returns it
+        private static List<NitrogenStorageObject> List(NitrogenFolder folder)
         {
             Console.WriteLine("content of {0}:", folder.Name);
-            foreach (var item in NitrogenClient.ListFolderContent(folder.Id))
+            var items = NitrogenClient.ListFolderContent(folder.Id).ToList();
+            foreach (var item in items)
                 Print(" ", item);
+            return items;
         }
 
         // Name, id, size and attributes of a file or folder
