@@ -70,8 +70,7 @@ namespace Autodesk.AutoCAD.WebServices.Clients.Nitrogen
                 {
                     using (Stream stream = response.GetResponseStream())
                     {
-                        var res = mStorageResponseSerializer.Deserialize(stream) as NitrogenStorageResponse;
-                        return res;
+                        return mStorageResponseSerializer.Deserialize(stream) as NitrogenStorageResponse;
                     }
                 }
                 throw new HttpWebRequestException(response);
