@@ -125,7 +125,7 @@ namespace Autodesk.AutoCAD.WebServices.Clients.Nitrogen
             // Build a request
             HttpMethod method = HttpMethod.Post;
             HttpWebRequest request = CreateSignedRequest(method, requestUrl, null);
-            request.Headers[NitrogenMetaKeys.Name] = HttpUtility.HtmlEncode(Path.GetFileName(fileName)); ;
+            request.Headers[NitrogenMetaKeys.Name] = HttpUtility.HtmlEncode(Path.GetFileName(fileName));
             
             return GetStorageResponse(request);
         }
